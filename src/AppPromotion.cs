@@ -183,5 +183,14 @@ namespace FreeboxTelecommande
         {
             return false;
         }
+
+        /// <summary>
+        /// The image is in place, so the promotion can be shown; returning false lets Glide set it.
+        /// </summary>
+        public bool OnResourceReady(Java.Lang.Object p0, Java.Lang.Object p1, ITarget p2, Bumptech.Glide.Load.DataSource p3, bool p4)
+        {
+            AppPromotionShow();
+            return false;
+        }
     }
 }

@@ -17,7 +17,6 @@ using AndroidX.AppCompat.App;
 using AndroidX.AppCompat.Widget;
 using AndroidX.AppCompat.Content.Res;
 using AndroidX.Core.Content;
-using Com.Facebook.Ads;
 using Google.Android.Material.BottomSheet;
 using Newtonsoft.Json;
 using Xamarin.Essentials;

@@ -9,7 +9,6 @@ using Android.Widget;
 using AndroidX.AppCompat.App;
 using AndroidX.Core.Content;
 using Xamarin.Facebook.Ads;
-using Xamarin.Facebook.Ads.AudienceNetworkAds;
 using static Android.Graphics.Bitmap;
 using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
 
