@@ -438,6 +438,7 @@ namespace FreeboxTelecommande
 
             //Event
             power.Click += Power_Click;
+            power.LongClick += Power_LongClick;
 
             About.Click += About_Click;
             About.LongClick += About_LongClick;
