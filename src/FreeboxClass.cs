@@ -277,7 +277,7 @@ namespace FreeboxTelecommande
             var playerTable = conn.Table<FreeboxPlayer>();
 
             // purge player list
-            playerTable.Delete();
+            conn.DeleteAll<FreeboxPlayer>();
 
             conn.Close();
         }

@@ -63,10 +63,8 @@ namespace FreeboxTelecommande
                 db.CreateTable<FreeboxPlayer>(CreateFlags.None);
             }
 
-            // Rows are fetched with Get by primary key from 0 to Count-1. This only loads every
-            // row if the keys are exactly 0 to n-1.
-            for (int i = 0; i < table.Count(); i++)
-                freeboxPlayerList.Add(db.Get<FreeboxPlayer>(i));
+            // Every stored row is loaded once, in table order.
+            freeboxPlayerList.AddRange(table);
 
             db.Close();
         }
