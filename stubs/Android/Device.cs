@@ -15,7 +15,7 @@ namespace AndroidStub
 {
     public static class Device
     {
-        public const string Help = "commands: tap ID | hold ID | type ID [TEXT] | pick ID ROW | check ID on|off | key volume_up|volume_down|back | back | wait MS | network wifi:SSID|unknown:SSID|mobile|none | quit";
+        public const string Help = "commands (ID#n: the n-th view with that id): tap ID | hold ID | type ID [TEXT] | pick ID ROW | check ID on|off | key volume_up|volume_down|back | back | wait MS | network wifi:SSID|unknown:SSID|mobile|none | quit";
 
         /// <summary>Reads commands until quit or end of input, printing the screen after each.</summary>
         public static void Run(TextReader input, TextWriter output)
@@ -61,11 +61,12 @@ namespace AndroidStub
 
         static Google.Android.Material.Snackbar.Snackbar Snack() => Host.Snackbar ?? throw new ArgumentException("no snackbar");
 
-        /// <summary>A visible view by id name: in the showing dialog on top, else in the activity.</summary>
+        /// <summary>A visible view by id name (NAME#n: the n-th, from 0): in the showing dialog on top, else in the activity.</summary>
         public static View View(string idName)
         {
-            var id = Host.IdOf(idName);
-            var view = id == 0 ? null : Roots().Select(r => Visible(r, id)).FirstOrDefault(v => v != null);
+            var parts = idName.Split('#');
+            var id = Host.IdOf(parts[0]);
+            var view = id == 0 ? null : Roots().SelectMany(r => Visible(r, id)).ElementAtOrDefault(parts.Length > 1 ? int.Parse(parts[1]) : 0);
             return view ?? throw new ArgumentException("no visible view " + idName);
         }
 
@@ -77,11 +78,11 @@ namespace AndroidStub
             yield return activity.ContentFrame;
         }
 
-        static View Visible(View view, int id)
+        static IEnumerable<View> Visible(View view, int id)
         {
-            if (view == null || view.Visibility != ViewStates.Visible) return null;
-            if (view.Id == id) return view;
-            return view is ViewGroup g ? g.Children.Select(c => Visible(c, id)).FirstOrDefault(v => v != null) : null;
+            if (view == null || view.Visibility != ViewStates.Visible) return Enumerable.Empty<View>();
+            var children = view is ViewGroup g ? g.Children.SelectMany(c => Visible(c, id)) : Enumerable.Empty<View>();
+            return view.Id == id ? children.Prepend(view) : children;
         }
 
         /// <summary>The screen as text: top activity, its showing dialog, visible views with their id names, the snackbar.</summary>
