@@ -82,7 +82,7 @@ namespace AndroidStub
             var q = queue;
             uiThread = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new UiContext());
+                SynchronizationContext.SetSynchronizationContext(new UiContext(q));
                 foreach (var action in q.GetConsumingEnumerable())
                 {
                     try { action(); }
@@ -112,10 +112,15 @@ namespace AndroidStub
             queue = null;
         }
 
-        public static void Post(Action action)
+        public static void Post(Action action) => Enqueue(queue, action);
+
+        // Work for a UI thread that has stopped is dropped, as it would be with the app's process.
+        static void Enqueue(BlockingCollection<Action> q, Action action)
         {
+            if (q == null) return;
             Interlocked.Increment(ref pending);
-            queue.Add(action);
+            try { q.Add(action); }
+            catch (InvalidOperationException) { Interlocked.Decrement(ref pending); }
         }
 
         public static T Invoke<T>(Func<T> func)
@@ -386,9 +391,11 @@ namespace AndroidStub
 
         sealed class UiContext : SynchronizationContext
         {
-            public override void Post(SendOrPostCallback d, object state) => Host.Post(() => d(state));
+            readonly BlockingCollection<Action> q;
+            public UiContext(BlockingCollection<Action> q) { this.q = q; }
+            public override void Post(SendOrPostCallback d, object state) => Enqueue(q, () => d(state));
             public override void Send(SendOrPostCallback d, object state) => Invoke(() => d(state));
-            public override SynchronizationContext CreateCopy() => this;
+            public override SynchronizationContext CreateCopy() => new UiContext(q);
         }
     }
 }
