@@ -368,6 +368,7 @@ namespace AndroidStub
         {
             if (a.Destroyed) return;
             if (a.Resumed) { a.Resumed = false; a.Pause(); }
+            if (a.HasFocus) { a.HasFocus = false; a.OnWindowFocusChanged(false); }
             if (!a.Stopped) { a.Stopped = true; a.Stop(); }
             a.Destroyed = true;
             Dialogs.RemoveAll(d => d.Owner == a);
