@@ -66,8 +66,9 @@ namespace AndroidStub
             DataDir = dataDir ?? Environment.GetEnvironmentVariable("ANDROID_DATA")
                 ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), PackageName);
             Directory.CreateDirectory(DataDir);
-            // The app's data folder is what SpecialFolder.Personal gives the app.
+            // The app's data folder is what SpecialFolder.Personal gives the app (.NET reads XDG_DOCUMENTS_DIR for it).
             Environment.SetEnvironmentVariable("HOME", DataDir);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", DataDir);
 
             ApiLevel = int.TryParse(Environment.GetEnvironmentVariable("ANDROID_API_LEVEL"), out var api) ? api : 33;
             Installer = Environment.GetEnvironmentVariable("ANDROID_INSTALLER") ?? "com.android.vending";
