@@ -79,8 +79,8 @@ namespace Freebox
 
         public void Dispose()
         {
-            if (discovery != null) { discovery.Unadvertise(); discovery.Dispose(); mdns.Dispose(); }
-            if (web != null) { web.StopAsync().GetAwaiter().GetResult(); ((IDisposable)web).Dispose(); }
+            if (discovery != null) { discovery.Unadvertise(); discovery.Dispose(); mdns.Dispose(); discovery = null; }
+            if (web != null) { web.StopAsync().GetAwaiter().GetResult(); ((IDisposable)web).Dispose(); web = null; }
         }
     }
 }
