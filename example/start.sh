@@ -1,6 +1,6 @@
 #!/bin/bash
 # The start, run inside the private network (stubs/Freebox/netns.sh): the Freebox stand-ins in the
-# background (options as for stubs/Freebox: --no-server, --player "Name=code"...), then the app.
+# background (options as for stubs/Freebox: --no-server, --no-player, --player "Name=code"...), then the app.
 cd "$(dirname "$0")/.."
 dotnet stubs/Freebox/bin/Debug/net10.0/Freebox.dll "$@" &
 devices=$!

@@ -1,18 +1,19 @@
-// Stands in for the Freebox devices on the network: Freebox [--no-server] [--player "Name=code"]... [--content DIR]
+// Stands in for the Freebox devices on the network: Freebox [--no-server] [--no-player | --player "Name=code"...] [--content DIR]
 using System.Runtime.InteropServices;
 using Freebox;
 
-bool server = true;
+bool server = true, defaultPlayers = true;
 var players = new List<(string name, string code)>();
 string content = Path.Combine(AppContext.BaseDirectory, "content");
 for (int i = 0; i < args.Length; i++)
 {
     if (args[i] == "--no-server") server = false;
+    else if (args[i] == "--no-player") defaultPlayers = false;
     else if (args[i] == "--player" && i + 1 < args.Length && args[++i].Contains('=')) players.Add((args[i][..args[i].LastIndexOf('=')], args[i][(args[i].LastIndexOf('=') + 1)..]));
     else if (args[i] == "--content" && i + 1 < args.Length) content = args[++i];
-    else { Console.Error.WriteLine("usage: Freebox [--no-server] [--player \"Name=code\"]... [--content DIR]"); return 2; }
+    else { Console.Error.WriteLine("usage: Freebox [--no-server] [--no-player | --player \"Name=code\"...] [--content DIR]"); return 2; }
 }
-if (players.Count == 0) players = [("Freebox Player", "12345678"), ("Freebox Player Salon", "87654321")];
+if (players.Count == 0 && defaultPlayers) players = [("Freebox Player", "12345678"), ("Freebox Player Salon", "87654321")];
 
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.TrySetResult(); };
