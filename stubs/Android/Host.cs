@@ -67,7 +67,6 @@ namespace AndroidStub
                 ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), PackageName);
             Directory.CreateDirectory(DataDir);
             // The app's data folder is what SpecialFolder.Personal gives the app (.NET reads XDG_DOCUMENTS_DIR for it).
-            Environment.SetEnvironmentVariable("HOME", DataDir);
             Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", DataDir);
 
             ApiLevel = int.TryParse(Environment.GetEnvironmentVariable("ANDROID_API_LEVEL"), out var api) ? api : 33;
