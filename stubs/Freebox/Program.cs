@@ -1,4 +1,4 @@
-// Stands in for the Freebox devices on the network: Freebox [--no-server] [--no-player | --player "Name=code"...] [--content DIR]
+// Stands in for the Freebox devices on the network: Freebox [--no-server] [--no-player | --player "Name=code"...] [--content DIR | --no-content]
 using System.Runtime.InteropServices;
 using Freebox;
 
@@ -11,7 +11,8 @@ for (int i = 0; i < args.Length; i++)
     else if (args[i] == "--no-player") defaultPlayers = false;
     else if (args[i] == "--player" && i + 1 < args.Length && args[++i].Contains('=')) players.Add((args[i][..args[i].LastIndexOf('=')], args[i][(args[i].LastIndexOf('=') + 1)..]));
     else if (args[i] == "--content" && i + 1 < args.Length) content = args[++i];
-    else { Console.Error.WriteLine("usage: Freebox [--no-server] [--no-player | --player \"Name=code\"...] [--content DIR]"); return 2; }
+    else if (args[i] == "--no-content") content = null;
+    else { Console.Error.WriteLine("usage: Freebox [--no-server] [--no-player | --player \"Name=code\"...] [--content DIR | --no-content]"); return 2; }
 }
 if (players.Count == 0 && defaultPlayers) players = [("Freebox Player", "12345678"), ("Freebox Player Salon", "87654321")];
 
