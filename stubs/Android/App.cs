@@ -80,7 +80,6 @@ namespace Android.App
         public Intent Intent { get; set; }
         public override Context ApplicationContext => Host.Application;
         public LayoutInflater LayoutInflater => LayoutInflater.From(this);
-        public int ThemeResId { get; private set; }
 
         internal void Create(Bundle state) => OnCreate(state);
         internal void Restore(Bundle state) => OnRestoreInstanceState(state);
@@ -103,11 +102,7 @@ namespace Android.App
         [Obsolete]
         public virtual void OnBackPressed() => Finish();
 
-        public void SetTheme(int resId)
-        {
-            Host.ResourceName(resId);
-            ThemeResId = resId;
-        }
+        public void SetTheme(int resId) => Host.ResourceName(resId);
 
         public void SetContentView(int layoutResID)
         {
@@ -119,7 +114,6 @@ namespace Android.App
         public void RunOnUiThread(Action action) { if (Host.OnUiThread) action(); else Host.Post(action); }
         public void Finish() => Host.Finish(this);
         public void Recreate() => Host.Recreate(this);
-        public bool IsFinishing => Destroyed;
 
         public void OverridePendingTransition(int enterAnim, int exitAnim)
         {

@@ -1,4 +1,4 @@
-// Stands in for Xamarin.Essentials: Platform.Init keeps the activity; Browser.OpenAsync prints the URL as leaving the app.
+// Stands in for Xamarin.Essentials: Platform.Init has nothing to set up; Browser.OpenAsync prints the URL as leaving the app.
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
@@ -10,8 +10,7 @@ namespace Xamarin.Essentials
 {
     public static class Platform
     {
-        public static Activity CurrentActivity { get; private set; }
-        public static void Init(Activity activity, Bundle bundle) { CurrentActivity = activity; }
+        public static void Init(Activity activity, Bundle bundle) { }
     }
 
     public enum BrowserLaunchMode { SystemPreferred }

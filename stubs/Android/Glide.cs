@@ -63,7 +63,7 @@ namespace Bumptech.Glide
             bool handled = false;
             if (failure == null)
             {
-                Drawable drawable = gif ? new GifDrawable { Name = url } : new BitmapDrawable { Name = url };
+                Drawable drawable = gif ? new GifDrawable() : new BitmapDrawable();
                 foreach (var listener in listeners)
                     handled |= listener.OnResourceReady(drawable, null, target, DataSource.Remote, false);
                 if (!handled) view.SetImageDrawable(drawable);

@@ -11,8 +11,7 @@ namespace Android.Graphics
 {
     public struct Color
     {
-        public Color(int argb) { ToArgb = argb; }
-        public int ToArgb { get; }
+        public Color(int argb) { }
         public static Color Transparent => new Color(0);
     }
 
@@ -33,11 +32,10 @@ namespace Android.Graphics
         /// <summary>A GIF decodes to an AnimatedImageDrawable, anything else to a bitmap.</summary>
         public static Drawable DecodeDrawable(Source src)
         {
-            var name = Path.GetFileNameWithoutExtension(src.File);
             using var file = System.IO.File.OpenRead(src.File);
             var magic = new byte[4];
             file.ReadExactly(magic);
-            return magic[0] == 'G' && magic[1] == 'I' && magic[2] == 'F' ? new AnimatedImageDrawable { Name = name } : new BitmapDrawable { Name = name };
+            return magic[0] == 'G' && magic[1] == 'I' && magic[2] == 'F' ? new AnimatedImageDrawable() : new BitmapDrawable();
         }
     }
 
@@ -49,7 +47,6 @@ namespace Android.Graphics.Drawables
 {
     public class Drawable : Java.Lang.Object
     {
-        public string Name { get; set; }
         public void SetColorFilter(Color color, PorterDuff.Mode mode) { }
     }
 
@@ -57,16 +54,14 @@ namespace Android.Graphics.Drawables
 
     public class ColorDrawable : Drawable
     {
-        public ColorDrawable(Color color) { Color = color; }
-        public Color Color { get; }
+        public ColorDrawable(Color color) { }
     }
 
     public class AnimatedImageDrawable : Drawable
     {
         public const int RepeatInfinite = -1;
         public int RepeatCount { get; set; }
-        public bool IsRunning { get; private set; }
-        public void Start() => IsRunning = true;
+        public void Start() { }
     }
 }
 
@@ -135,9 +130,8 @@ namespace Android.Net.Wifi
 
         public class MulticastLock : Java.Lang.Object
         {
-            public bool IsHeld { get; private set; }
-            public void Acquire() => IsHeld = true;
-            public void Release() => IsHeld = false;
+            public void Acquire() { }
+            public void Release() { }
         }
     }
 }

@@ -192,8 +192,8 @@ namespace AndroidStub
 
         public static Drawable Drawable(int id)
         {
-            var file = ResourceFile(id);
-            return new BitmapDrawable { Name = Path.GetFileNameWithoutExtension(file) };
+            ResourceFile(id);
+            return new BitmapDrawable();
         }
 
         // ---- permissions, network ----

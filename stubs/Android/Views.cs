@@ -24,9 +24,7 @@ namespace Android.Views
 
     public class KeyEvent : Java.Lang.Object
     {
-        public KeyEvent(KeyEventActions action, Keycode code) { Action = action; KeyCode = code; }
-        public KeyEventActions Action { get; }
-        public Keycode KeyCode { get; }
+        public KeyEvent(KeyEventActions action, Keycode code) { }
     }
 
     public class Window : Java.Lang.Object
@@ -109,8 +107,7 @@ namespace Android.Views
         {
             public const int MatchParent = -1;
             public const int WrapContent = -2;
-            public LayoutParams(int width, int height) { Width = width; Height = height; }
-            public int Width { get; set; }
+            public LayoutParams(int width, int height) { Height = height; }
             public int Height { get; set; }
         }
     }
@@ -206,9 +203,7 @@ namespace Android.Widget
             }
         }
 
-        public Android.Graphics.Color TextColor { get; private set; }
-        public void SetText(string value) => Text = value;
-        public void SetTextColor(Android.Graphics.Color color) => TextColor = color;
+        public void SetTextColor(Android.Graphics.Color color) { }
     }
 
     public class EditText : TextView
@@ -306,10 +301,8 @@ namespace Android.Widget
 
         public class ItemClickEventArgs : EventArgs
         {
-            public ItemClickEventArgs(View view, int position, long id) { View = view; Position = position; Id = id; }
-            public View View { get; }
+            public ItemClickEventArgs(int position) { Position = position; }
             public int Position { get; }
-            public long Id { get; }
         }
     }
 
@@ -340,7 +333,7 @@ namespace Android.Widget
 
         public bool PerformItemClick(int position)
         {
-            ItemClick?.Invoke(this, new ItemClickEventArgs(Children[position], position, adapter.GetItemId(position)));
+            ItemClick?.Invoke(this, new ItemClickEventArgs(position));
             return ItemClick != null;
         }
     }
