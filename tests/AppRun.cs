@@ -39,25 +39,22 @@ sealed class AppRun : IDisposable
         Host.Settle();
     }
 
-    public void WaitFor(string text, int ms = 10000)
+    /// <summary>Polls until done, failing with failure() after ms.</summary>
+    public static void Until(Func<bool> done, Func<string> failure, int ms = 10000)
     {
         var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!Screen.Contains(text))
+        while (!done())
         {
-            if (DateTime.UtcNow > end) Assert.Fail($"'{text}' not shown:\n{Screen}\n{string.Join("\n", Host.Events)}");
-            Thread.Sleep(50);
+            if (DateTime.UtcNow > end) Assert.Fail(failure());
+            Thread.Sleep(20);
         }
     }
 
-    public void WaitForEvent(string text, int ms = 10000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!Host.Events.Any(e => e.Contains(text)))
-        {
-            if (DateTime.UtcNow > end) Assert.Fail($"no event '{text}':\n{string.Join("\n", Host.Events)}\n{Screen}");
-            Thread.Sleep(50);
-        }
-    }
+    public void WaitFor(string text, int ms = 10000) =>
+        Until(() => Screen.Contains(text), () => $"'{text}' not shown:\n{Screen}\n{string.Join("\n", Host.Events)}", ms);
+
+    public void WaitForEvent(string text, int ms = 10000) =>
+        Until(() => Host.Events.Any(e => e.Contains(text)), () => $"no event '{text}':\n{string.Join("\n", Host.Events)}\n{Screen}", ms);
 
     /// <summary>Searches, picks the player at row and pairs it with code (typed only when asked).</summary>
     public void Pair(int row = 0, string code = "12345678")

@@ -32,13 +32,8 @@ public class FreeboxTests
         int n;
         lock (app.Devices.Keys) n = app.Devices.Keys.Count;
         Device.Do(command);
-        var end = DateTime.UtcNow.AddSeconds(5);
-        while (true)
-        {
-            lock (app.Devices.Keys) if (app.Devices.Keys.Count > n) return app.Devices.Keys[n];
-            if (DateTime.UtcNow > end) Assert.Fail($"'{command}' reached no player:\n{string.Join("\n", Host.Events)}");
-            Thread.Sleep(10);
-        }
+        AppRun.Until(() => { lock (app.Devices.Keys) return app.Devices.Keys.Count > n; }, () => $"'{command}' reached no player:\n{string.Join("\n", Host.Events)}", 5000);
+        lock (app.Devices.Keys) return app.Devices.Keys[n];
     }
 
     [Fact]

@@ -22,12 +22,7 @@ public class SettingsTests
 
     static void WaitForKey(AppRun app, string key)
     {
-        var end = DateTime.UtcNow.AddSeconds(10);
-        while (!Keys(app).Any(k => k.Contains(key)))
-        {
-            if (DateTime.UtcNow > end) Assert.Fail($"no key '{key}':\n{string.Join("\n", Keys(app))}");
-            Thread.Sleep(50);
-        }
+        AppRun.Until(() => Keys(app).Any(k => k.Contains(key)), () => $"no key '{key}':\n{string.Join("\n", Keys(app))}");
         Host.Settle();
     }
 
