@@ -195,24 +195,23 @@ namespace FreeboxTelecommande
 
         public void AlertNetwork(Context context, string Titre, string message, string buttonTxt, Action method)
         {
-            // Re-shows the network dialog and returns early whenever the search dialog has been
-            // created. Title, message, button text and action are not updated, so the dialog keeps
-            // whatever the previous call gave it.
-            if (dialogFbxSearch != null)
+            // While the network dialog is already showing over the search dialog, it is kept as it
+            // is: title, message, button text and action are not updated.
+            if (dialogFbxSearch != null && dialogNetwork != null && dialogNetwork.IsShowing)
             {
                 dialogNetwork.Show();
                 return;
             }
 
-            // Once built, the network dialog is reused. This branch only swaps the texts and the
-            // button action; it does not call Show, so the dialog stays in whatever visibility
-            // state it was left.
+            // Once built, the network dialog is reused: this branch swaps the texts and the button
+            // action, then shows it again.
             if (dialogNetwork != null)
             {
                 dialogNetworkTitle.Text = Titre;
                 dialogNetworkText.Text = message;
                 dialogNetworkButton.Text = buttonTxt;
                 dialogNetworkButtonAction = method;
+                dialogNetwork.Show();
                 return;
             }
 

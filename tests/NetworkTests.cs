@@ -1,3 +1,4 @@
+using System.Reflection;
 using AndroidStub;
 using Xunit;
 
@@ -91,5 +92,21 @@ public class NetworkTests
         Assert.StartsWith("== outside the app", app.Screen);
         app.Do("back");
         ShowsNetworkDialog(app, "Aucune connexion à internet n'est disponible.", "Configurer");
+    }
+
+    [Fact]
+    public void Remote_network_alert_shows_over_the_search_and_again_with_the_next_message()
+    {
+        using var app = Start("wifi:Freebox-Maison");
+        app.WaitFor("txtViewDialogFbxSearchTitle");
+        var main = Host.Invoke(() => (MainActivity)typeof(Host).GetProperty("Top", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+        var utils = (Utils)typeof(MainActivity).GetField("utils", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main);
+        Host.Invoke(() => utils.AlertNetwork(main, "Connectivité", "Aucune connexion", "Configurer", () => Host.Log("first")));
+        Assert.Contains("txtviewDialogText: Aucune connexion", app.Screen);
+        Host.Invoke(utils.AlertNetworkDispose);
+        Host.Invoke(() => utils.AlertNetwork(main, "Connectivité", "Wifi requis", "Continuer", () => Host.Log("second")));
+        Assert.Contains("txtviewDialogText: Wifi requis", app.Screen);
+        app.Do("tap btnDialogNetworkReco");
+        app.WaitForEvent("second");
     }
 }
