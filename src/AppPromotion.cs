@@ -41,8 +41,8 @@ namespace FreeboxTelecommande
         {
             try
             {
-                HttpClient client = new();
-                HttpResponseMessage responseMessage = await client.GetAsync(appPromotionUrl);
+                using HttpClient client = new();
+                using HttpResponseMessage responseMessage = await client.GetAsync(appPromotionUrl);
                 if (responseMessage.IsSuccessStatusCode)
                 {
                     var result = await responseMessage.Content.ReadAsStringAsync();

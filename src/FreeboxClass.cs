@@ -101,6 +101,7 @@ namespace FreeboxTelecommande
                     return FbxState.Timeout;
                 }
                 var response = e1.Response as System.Net.HttpWebResponse;
+                response?.Close();
                 return FbxState.ExceptionHttp;
             }   // end catch
             catch (Exception e2)
@@ -155,8 +156,6 @@ namespace FreeboxTelecommande
                         // Adding the new player found to the registered list
                         freeboxPlayers.Add(freeboxPlayer);
                     }
-                    // Release happens only on the success paths; if resolving throws, the catch
-                    // below swallows the error and the lock stays acquired.
                     mlock.Release();     // off multiCast
                 }
                 else
@@ -166,6 +165,7 @@ namespace FreeboxTelecommande
             }
             catch (Exception ex)
             {
+                mlock.Release();     // off multiCast
             }
         }
 

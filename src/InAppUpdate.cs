@@ -28,7 +28,7 @@ namespace FreeboxTelecommande
         {
             try
             {
-                HttpClient httpClient = new();
+                using HttpClient httpClient = new();
                 var result = await httpClient.GetFromJsonAsync<AppVersion>(appversionUrl);
                 int old_version = CurrentVersionCode();
                 if (result != null && old_version != 0 && result.app_version != old_version)

@@ -105,7 +105,10 @@ namespace FreeboxTelecommande
                 BannerShow(this.classContext);
             }
             else
+            {
                 BannerDismiss();
+                BannerDestroy();
+            }
         }
 
         public void OnMediaDownloaded(IAd p0)
@@ -159,6 +162,10 @@ namespace FreeboxTelecommande
             {
                 this.bannerDialog.Show();
                 this.adsTimer = 0;
+            }
+            else
+            {
+                BannerDestroy();
             }
         }
 

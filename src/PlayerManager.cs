@@ -99,14 +99,13 @@ namespace FreeboxTelecommande
             else
             {
 
-                // With more than 5 players the scroll area is fixed at 85% of the screen height.
-                // For an 800 dp screen that is 680. The value is in dp, but it is assigned as a
-                // pixel height.
+                // With more than 5 players the scroll area is fixed at 85% of the screen height,
+                // converted from dp to pixels.
                 if (freeboxPlayerList.Count > 5)
                 {
                     ScrollView scrollView = alert.FindViewById<ScrollView>(Resource.Id.playerManagerScrollView);
 
-                    float screenHeight = Resources.Configuration.ScreenHeightDp * 0.85f;
+                    float screenHeight = Resources.Configuration.ScreenHeightDp * 0.85f * Resources.DisplayMetrics.Density;
                     scrollView.LayoutParameters.Height = (int)screenHeight;
                 }
 

@@ -332,12 +332,21 @@ namespace Android.Content.Res
     public class Resources : Java.Lang.Object
     {
         public Configuration Configuration { get; } = new Configuration();
+        public Android.Util.DisplayMetrics DisplayMetrics { get; } = new Android.Util.DisplayMetrics();
         public string GetString(int id) => Host.Value("string", id);
 
         public class NotFoundException : Exception
         {
             public NotFoundException(string message) : base(message) { }
         }
+    }
+}
+
+namespace Android.Util
+{
+    public class DisplayMetrics : Java.Lang.Object
+    {
+        public float Density => 2f; // the stand-in screen is xhdpi
     }
 }
 
