@@ -314,6 +314,7 @@ namespace FreeboxTelecommande
             }
             catch (System.Net.WebException e1)
             {
+                e1.Response?.Close();
                 // For a long press, a timeout and any other unlisted status count as accepted and
                 // reset the counter.
                 if (longClick)
