@@ -29,7 +29,7 @@ namespace FreeboxTelecommande
             // From Oreo on, the value follows the app-wide AppCompat setting; an unspecified mode
             // counts as night mode. Values not listed, such as follow-system, leave NightMode
             // false.
-            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Oreo)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
             {
                 switch (AndroidX.AppCompat.App.AppCompatDelegate.DefaultNightMode)
                 {

@@ -50,7 +50,7 @@ namespace FreeboxTelecommande
                 var myversion = context.PackageManager.GetPackageInfo(context.PackageName, 0);
                 // API 28 is Pie, where LongVersionCode replaced VersionCode; the cast keeps only
                 // the lower 32 bits.
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 28)
+                if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.P)
                 {
                     return (int)myversion.LongVersionCode;
                 }

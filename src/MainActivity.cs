@@ -838,7 +838,7 @@ namespace FreeboxTelecommande
         {
             try
             {
-                if ((int)Build.VERSION.SdkInt >= 23)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                 {
                     var result = new List<string>();
 
@@ -1177,7 +1177,7 @@ namespace FreeboxTelecommande
 
                     // API 26 introduced VibrationEffect; older versions only have the plain
                     // millisecond overload. Amplitude 1 is the lowest non-zero strength.
-                    if ((int)Build.VERSION.SdkInt < 26)
+                    if (Build.VERSION.SdkInt < BuildVersionCodes.O)
                     {
                         vibrator.Vibrate(30);
                     }
@@ -1222,7 +1222,7 @@ namespace FreeboxTelecommande
         {
             if (configApp != null)
             {
-                if ((int)Build.VERSION.SdkInt >= 28)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
                 {
                     if (configApp.NightMode)
                     {
@@ -1275,7 +1275,7 @@ namespace FreeboxTelecommande
                 };
 
                 //Dark Mode
-                if ((int)Build.VERSION.SdkInt < 29)
+                if (Build.VERSION.SdkInt < BuildVersionCodes.Q)
                 {
                     var loadNightMode = view.FindViewById<LinearLayout>(Resource.Id.loadNightMode) as LinearLayout;
                     loadNightMode.Visibility = ViewStates.Visible;

@@ -169,7 +169,7 @@ namespace FreeboxTelecommande
         {
             // API 29 and above opens the Wi-Fi settings panel. Its return is not animated, so the
             // flag stays false there.
-            if ((int)Build.VERSION.SdkInt >= 29)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
             {
                 Intent intent = new Intent(Android.Provider.Settings.Panel.ActionWifi);
                 this.StartActivity(intent);
@@ -240,7 +240,7 @@ namespace FreeboxTelecommande
 
                     dialogNetworkAnim = alertOffline.FindViewById<ImageView>(Resource.Id.dialogNetworkAnim);
 
-                    if ((int)Build.VERSION.SdkInt >= 28)
+                    if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
                     {
                         // From API 28 the bundled animated resource is decoded natively. Below
                         // that, Glide loads a remote GIF, with the launcher icon as placeholder
@@ -250,8 +250,7 @@ namespace FreeboxTelecommande
                         dialogNetworkAnim.SetImageDrawable(gifdecode);
                         if (gifdecode != null)
                         {
-                            // A repeat count of -1 makes the animation loop forever.
-                            gifdecode.RepeatCount = -1;
+                            gifdecode.RepeatCount = AnimatedImageDrawable.RepeatInfinite;
 
                             gifdecode.Start();
                         }

@@ -79,7 +79,7 @@ namespace FreeboxTelecommande
             Color ch_tb_color = Color.FromArgb(118, 107, 94);
 
             // Changement de la couleur de la barre de tâche des Chrome CustomTab
-            if ((int)Build.VERSION.SdkInt < 26)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.O)
             {
                 switch (context.Resources.Configuration.UiMode & UiMode.NightMask)
                 {
@@ -129,7 +129,7 @@ namespace FreeboxTelecommande
             {
                 toast = Toast.MakeText(context, message, ToastLength.Short);
                 // Avant Android 11, on personnalise
-                if ((int)Build.VERSION.SdkInt < 30)
+                if (Build.VERSION.SdkInt < BuildVersionCodes.R)
                 {
                     toast.SetMargin(0, 0.02f);
 
@@ -333,7 +333,7 @@ namespace FreeboxTelecommande
                 // From API 28, the bundled GIF is decoded with ImageDecoder and looped forever. On
                 // older versions, Glide loads a remote GIF and shows the placeholder while it
                 // loads or if it fails.
-                if ((int)Build.VERSION.SdkInt >= 28)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
                 {
                     Source source = CreateSource(context.Resources, Resource.Drawable.gif_loading);
                     // The cast assumes the resource decodes to an animated drawable. If it does

@@ -352,7 +352,7 @@ namespace Android.Util
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { Oreo = 26, P = 28, Q = 29, R = 30, Tiramisu = 33 }
+    public enum BuildVersionCodes { M = 23, O = 26, P = 28, Q = 29, R = 30, Tiramisu = 33 }
 
     public static class Build
     {
