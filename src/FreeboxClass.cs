@@ -47,10 +47,7 @@ namespace FreeboxTelecommande
             try
             {
                 // interrogation du Freebox
-                string urlBase = @"uid";
-                // The format string has no placeholder, so urlBase is never inserted and the
-                // request always goes to the fixed api_version address.
-                System.Net.WebRequest request = System.Net.WebRequest.Create(string.Format("http://mafreebox.freebox.fr/api_version", urlBase));
+                System.Net.WebRequest request = System.Net.WebRequest.Create("http://mafreebox.freebox.fr/api_version");
                 request.ContentType = "application/json";
                 request.Method = "GET";
                 request.Timeout = 2000;
@@ -273,8 +270,6 @@ namespace FreeboxTelecommande
         {
             string dbPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "database.db");
             SQLiteConnection conn = new SQLiteConnection(dbPath, true);
-
-            var playerTable = conn.Table<FreeboxPlayer>();
 
             // purge player list
             conn.DeleteAll<FreeboxPlayer>();

@@ -1141,9 +1141,8 @@ namespace FreeboxTelecommande
         {
             try
             {
-                var mainPlayerResponse = await freeboxClass.FbxPlayerScan(this);
+                var mainPlayer = await freeboxClass.FbxPlayerScan(this);
 
-                var mainPlayer = mainPlayerResponse;
                 var message = "Informations de diagnostiques // Ces données sont confidentielles et ne seront partagées avec personnes." + "\n" + "" + "\n" + "Server:" + freeboxClass.fbxSearchResult + "\n" + "" + "\n" + "Player:" + mainPlayer + "\n" + "" + "\n" + $"player liste:{freeboxClass.freeboxPlayers.Count}";
 
                 //Email
@@ -1237,18 +1236,18 @@ namespace FreeboxTelecommande
                 }
                 else
                 {
-                    int SDK = 0;
+                    int nightMode = 0;
 
                     if (configApp.NightMode)
                     {
-                        SDK = AppCompatDelegate.ModeNightYes;
+                        nightMode = AppCompatDelegate.ModeNightYes;
                     }
                     else
                     {
-                        SDK = AppCompatDelegate.ModeNightNo;
+                        nightMode = AppCompatDelegate.ModeNightNo;
                     }
 
-                    AppCompatDelegate.DefaultNightMode = SDK;
+                    AppCompatDelegate.DefaultNightMode = nightMode;
                     Recreate();
                 }
             }
@@ -1277,7 +1276,7 @@ namespace FreeboxTelecommande
                 //Dark Mode
                 if (Build.VERSION.SdkInt < BuildVersionCodes.Q)
                 {
-                    var loadNightMode = view.FindViewById<LinearLayout>(Resource.Id.loadNightMode) as LinearLayout;
+                    var loadNightMode = view.FindViewById<LinearLayout>(Resource.Id.loadNightMode);
                     loadNightMode.Visibility = ViewStates.Visible;
 
                     SwitchCompat nightModeSwitch = view.FindViewById<SwitchCompat>(Resource.Id.switch_nightMode);
@@ -1321,7 +1320,7 @@ namespace FreeboxTelecommande
                 };
 
                 //Subscription
-                var loadSubscription = view.FindViewById<LinearLayout>(Resource.Id.loadSubscribe) as LinearLayout;
+                var loadSubscription = view.FindViewById<LinearLayout>(Resource.Id.loadSubscribe);
                 // Hidden by default and shown only when the app was installed by the store tested
                 // below.
                 loadSubscription.Visibility = ViewStates.Gone;
@@ -1487,8 +1486,6 @@ namespace FreeboxTelecommande
 
         public void AppReview()
         {
-            var installed2 = PackageManager.GetInstallerPackageName(PackageName);
-
             try
             {
                 string marketLink;

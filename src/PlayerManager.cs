@@ -164,7 +164,6 @@ namespace FreeboxTelecommande
             string databasePath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "database.db");
 
             var db = new SQLiteConnection(databasePath, true);
-            TableQuery<FreeboxPlayer> table = db.Table<FreeboxPlayer>();
 
             // Save deletes all stored players and reinserts the current list. An empty list leaves
             // the table empty.

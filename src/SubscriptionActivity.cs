@@ -116,14 +116,12 @@ namespace FreeboxTelecommande
             {
                 QueryProductDetails();
                 // The task is not awaited; the answer arrives through OnQueryPurchasesResponse.
-                var query = QueryPurchase();
+                QueryPurchase();
             }
         }
 
         public async Task QueryPurchase()
         {
-            bool isReady = billingClient.IsReady;
-
             Android.BillingClient.Api.QueryPurchasesParams queryPurchasesParams = Android.BillingClient.Api.QueryPurchasesParams.NewBuilder().SetProductType(Android.BillingClient.Api.BillingClient.ProductType.Subs).Build();
 
             billingClient.QueryPurchases(queryPurchasesParams, this);
@@ -203,7 +201,7 @@ namespace FreeboxTelecommande
 
             Android.BillingClient.Api.BillingFlowParams flowParams = Android.BillingClient.Api.BillingFlowParams.NewBuilder().SetProductDetailsParamsList(productDetailsParams).Build();
 
-            var responseCode = billingClient.LaunchBillingFlow(this, flowParams);
+            billingClient.LaunchBillingFlow(this, flowParams);
         }
 
         /// <summary>

@@ -177,7 +177,7 @@ namespace FreeboxTelecommande
             // its text and action, so a different layout argument is never used.
             if (snackbar == null)
             {
-                snackbar = Snackbar.Make((View)layout, message, Snackbar.LengthLong);
+                snackbar = Snackbar.Make(layout, message, Snackbar.LengthLong);
             }
             else
             {
@@ -373,7 +373,7 @@ namespace FreeboxTelecommande
                     // Only the tapped position is stored, as an index into the list given to
                     // DialogFbxSearchListItem. The validate button appears after the first
                     // selection.
-                    MainActivity.fbxPlayerSelect = (int)e.Position;
+                    MainActivity.fbxPlayerSelect = e.Position;
 
                     if (fbxListButton.Visibility == ViewStates.Gone)
                     {
@@ -500,8 +500,7 @@ namespace FreeboxTelecommande
         {
             if (fbxListLayout != null)
             {
-                string[] myArray = playerList.ToArray();
-                ArrayAdapter<string> adapter = new ArrayAdapter<string>(context, Resource.Layout.layoutSelectedItem, myArray);
+                ArrayAdapter<string> adapter = new ArrayAdapter<string>(context, Resource.Layout.layoutSelectedItem, playerList.ToArray());
 
                 fbxList.Adapter = adapter;
 
