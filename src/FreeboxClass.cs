@@ -57,30 +57,30 @@ namespace FreeboxTelecommande
                 await Task.Delay(1000);
 
                 // Request response:
-                using (System.Net.WebResponse Serviceresponse = await request.GetResponseAsync())
+                using (System.Net.WebResponse serviceResponse = await request.GetResponseAsync())
                 {
                     // Open data stream:
-                    if (((System.Net.HttpWebResponse)Serviceresponse).StatusCode != System.Net.HttpStatusCode.OK)
+                    if (((System.Net.HttpWebResponse)serviceResponse).StatusCode != System.Net.HttpStatusCode.OK)
                     {
-                        fbxSearchResult = string.Format("fbx server: status code={0}", ((System.Net.HttpWebResponse)Serviceresponse).StatusCode);
-                        Serviceresponse.Close();
+                        fbxSearchResult = string.Format("fbx server: status code={0}", ((System.Net.HttpWebResponse)serviceResponse).StatusCode);
+                        serviceResponse.Close();
                         return FbxState.Failed;
                     }
                     else
                     {
-                        using (StreamReader sr = new StreamReader(Serviceresponse.GetResponseStream()))
+                        using (StreamReader sr = new StreamReader(serviceResponse.GetResponseStream()))
                         {
                             string html = sr.ReadToEnd();
                             if (string.IsNullOrWhiteSpace(html))
                             {
                                 fbxSearchResult = "fbx server: String.IsNullOrWhiteSpace";
-                                Serviceresponse.Close();
+                                serviceResponse.Close();
                                 return FbxState.Failed;
                             }
                             else
                             {
                                 fbxSearchResult = "fbx server: " + html;
-                                Serviceresponse.Close();
+                                serviceResponse.Close();
                                 return FbxState.Success;
                             }
                         }
@@ -189,10 +189,10 @@ namespace FreeboxTelecommande
                     {
                         result.Add("resp name:" + resp.DisplayName + " / resp id:" + resp.Id + " / resp ip:" + resp.IPAddress);
 
-                        foreach (var z in resp.Services.Values)
+                        foreach (var service in resp.Services.Values)
                         {
-                            string properties = JsonConvert.SerializeObject(z.Properties);
-                            result.Add("service name:" + z.Name + "\nproperties:" + properties);
+                            string properties = JsonConvert.SerializeObject(service.Properties);
+                            result.Add("service name:" + service.Name + "\nproperties:" + properties);
                         }
                     }
                 }
@@ -296,13 +296,13 @@ namespace FreeboxTelecommande
                 request.Timeout = 1000;
 
                 // Request response:
-                using (System.Net.WebResponse Serviceresponse = await request.GetResponseAsync())
+                using (System.Net.WebResponse serviceResponse = await request.GetResponseAsync())
                 {
-                    if (((System.Net.HttpWebResponse)Serviceresponse).StatusCode != System.Net.HttpStatusCode.OK)
+                    if (((System.Net.HttpWebResponse)serviceResponse).StatusCode != System.Net.HttpStatusCode.OK)
                     {
-                        Serviceresponse.Close(); return PlayerCommandResponse.Unknown;
+                        serviceResponse.Close(); return PlayerCommandResponse.Unknown;
                     }
-                    Serviceresponse.Close();
+                    serviceResponse.Close();
                     alertTimeout = 0;
                     return PlayerCommandResponse.Valide;    // valid
                 }

@@ -208,9 +208,9 @@ namespace FreeboxTelecommande
 
                 for (var i = 0; i < freeboxClass.freeboxPlayers.Count; i++)
                 {
-                    var jSonObject = JsonConvert.SerializeObject(freeboxClass.freeboxPlayers[i]);
+                    var jsonString = JsonConvert.SerializeObject(freeboxClass.freeboxPlayers[i]);
 
-                    outState.PutString($"fbx{i}", jSonObject);
+                    outState.PutString($"fbx{i}", jsonString);
                 }
             }
         }
@@ -239,9 +239,9 @@ namespace FreeboxTelecommande
                 for (int i = 0; i < count; i++)
                 {
                     var jsonString = savedInstanceState.GetString($"fbx{i}");
-                    var freeboxClass = JsonConvert.DeserializeObject<FreeboxPlayer>(jsonString);
+                    var freeboxPlayer = JsonConvert.DeserializeObject<FreeboxPlayer>(jsonString);
 
-                    this.freeboxClass.freeboxPlayers.Add(freeboxClass);
+                    this.freeboxClass.freeboxPlayers.Add(freeboxPlayer);
                 }
 
                 freeboxName.Text = freeboxClass.freeboxPlayers[fbxPlayerSelect].name;
@@ -1014,19 +1014,19 @@ namespace FreeboxTelecommande
             if (utils.dialogSearchLayoutButton.Visibility == ViewStates.Gone)
             {
                 utils.DialogFbxSearchTextUpdate("Sélection", "Veuillez sélectionner le player à contrôler");
-                List<string> deviceId = new List<string>();
-                List<string> arrayList = new List<string>();
+                List<string> deviceIds = new List<string>();
+                List<string> playerNames = new List<string>();
 
-                foreach (var freeboxs in freeboxClass.freeboxPlayers)
+                foreach (var freeboxPlayer in freeboxClass.freeboxPlayers)
                 {
-                    if (!deviceId.Contains(freeboxs.deviceId))
+                    if (!deviceIds.Contains(freeboxPlayer.deviceId))
                     {
-                        deviceId.Add(freeboxs.deviceId);
-                        arrayList.Add(freeboxs.name);
+                        deviceIds.Add(freeboxPlayer.deviceId);
+                        playerNames.Add(freeboxPlayer.name);
                     }
                 }
 
-                utils.DialogFbxSearchListItem(FbxPlayerUserSelection, this, arrayList);
+                utils.DialogFbxSearchListItem(FbxPlayerUserSelection, this, playerNames);
             }
         }
         /// <summary>

@@ -105,26 +105,26 @@ namespace FreeboxTelecommande
                     // levels, hence the suppressed warning.
                     Android.Net.Wifi.WifiManager wifiManager = (Android.Net.Wifi.WifiManager)GetSystemService(WifiService);
 
-                    string SSId_Name;
-                    SSId_Name = wifiManager.ConnectionInfo.SSID;
+                    string ssid;
+                    ssid = wifiManager.ConnectionInfo.SSID;
 
                     // Without location access the system reports the SSID as a placeholder
                     // containing "unknown ssid". The code then looks up the name among the
                     // configured networks by network id.
-                    if (SSId_Name.Contains("unknown ssid"))
+                    if (ssid.Contains("unknown ssid"))
                     {
                         Android.Net.Wifi.WifiInfo wifiInfo = wifiManager.ConnectionInfo;
-                        int NetId = wifiInfo.NetworkId;
+                        int networkId = wifiInfo.NetworkId;
 
                         System.Collections.Generic.IList<Android.Net.Wifi.WifiConfiguration> wifiConfigurations = wifiManager.ConfiguredNetworks;
 
                         foreach (Android.Net.Wifi.WifiConfiguration item in wifiConfigurations)
                         {
-                            if (item.NetworkId == NetId)
+                            if (item.NetworkId == networkId)
                             {
                                 // Android returns SSIDs wrapped in quotes, for example
                                 // "\"MyBox\"". Contains still matches inside the quotes.
-                                SSId_Name = item.Ssid;
+                                ssid = item.Ssid;
                                 break;
                             }
                         }
@@ -134,13 +134,13 @@ namespace FreeboxTelecommande
 
                     // A null name, when no configured network matched, is treated like a private
                     // network, so the user may continue.
-                    if (SSId_Name != null)
+                    if (ssid != null)
                     {
-                        SSId_Name = SSId_Name.ToLower();
+                        ssid = ssid.ToLower();
                         // The comparison is case-insensitive because the name was lowered first.
                         // Any SSID containing "freewifi" is sent back to the settings instead of
                         // continuing.
-                        if (SSId_Name.Contains("freewifi"))
+                        if (ssid.Contains("freewifi"))
                         {
                             AlertNetwork(this, "Connectivité", this.Resources.GetString(Resource.String.network_wifi_message), "Configurer", ShowWifiSetting);
                         }
@@ -245,14 +245,14 @@ namespace FreeboxTelecommande
                         // From API 28 the bundled animated resource is decoded natively. Below
                         // that, Glide loads a remote GIF, with the launcher icon as placeholder
                         // and on error.
-                        ImageDecoder.Source gif = CreateSource(context.Resources, Resource.Mipmap.netword_anim);
-                        AnimatedImageDrawable gifdecode = (AnimatedImageDrawable)DecodeDrawable(gif);
-                        dialogNetworkAnim.SetImageDrawable(gifdecode);
-                        if (gifdecode != null)
+                        ImageDecoder.Source source = CreateSource(context.Resources, Resource.Mipmap.netword_anim);
+                        AnimatedImageDrawable drawable = (AnimatedImageDrawable)DecodeDrawable(source);
+                        dialogNetworkAnim.SetImageDrawable(drawable);
+                        if (drawable != null)
                         {
-                            gifdecode.RepeatCount = AnimatedImageDrawable.RepeatInfinite;
+                            drawable.RepeatCount = AnimatedImageDrawable.RepeatInfinite;
 
-                            gifdecode.Start();
+                            drawable.Start();
                         }
 
                     }

@@ -17,7 +17,7 @@ namespace FreeboxTelecommande
     {
         Android.App.Activity activity;
         private Context _context;
-        public bool billigConnected = false;
+        public bool billingConnected = false;
                 
         private bool _isSubscribed;
         public bool IsSubscribed
@@ -48,14 +48,14 @@ namespace FreeboxTelecommande
 
         public void OnBillingServiceDisconnected()
         {
-            billigConnected = false;
+            billingConnected = false;
         }
 
         public void OnBillingSetupFinished(Android.BillingClient.Api.BillingResult p0)
         {
             if (p0.ResponseCode == Android.BillingClient.Api.BillingResponseCode.Ok)
             {
-                billigConnected = true;
+                billingConnected = true;
             }
         }
 
@@ -108,7 +108,7 @@ namespace FreeboxTelecommande
         }
 
         /// <summary>
-        /// Only ends a ready connection, so billigConnected stays as it was when the client was not
+        /// Only ends a ready connection, so billingConnected stays as it was when the client was not
         /// ready.
         /// </summary>
         public void BillingDestroy()
@@ -116,7 +116,7 @@ namespace FreeboxTelecommande
             if (billingClient != null && billingClient.IsReady)
             {
                 billingClient.EndConnection();
-                billigConnected = false;
+                billingConnected = false;
             }
         }
     }

@@ -75,8 +75,8 @@ namespace FreeboxTelecommande
 
         public async Task OpenBrowser(string url, Context context)
         {
-            Uri uri_da = new(url);
-            Color ch_tb_color = Color.FromArgb(118, 107, 94);
+            Uri uri = new(url);
+            Color toolbarColor = Color.FromArgb(118, 107, 94);
 
             // Changement de la couleur de la barre de tâche des Chrome CustomTab
             if (Build.VERSION.SdkInt < BuildVersionCodes.O)
@@ -84,13 +84,13 @@ namespace FreeboxTelecommande
                 switch (context.Resources.Configuration.UiMode & UiMode.NightMask)
                 {
                     case UiMode.NightNo:
-                        ch_tb_color = Color.FromArgb(118, 107, 94);
+                        toolbarColor = Color.FromArgb(118, 107, 94);
                         break;
                     case UiMode.NightYes:
-                        ch_tb_color = Color.FromArgb(61, 61, 61);
+                        toolbarColor = Color.FromArgb(61, 61, 61);
                         break;
                     case UiMode.NightUndefined:
-                        ch_tb_color = Color.FromArgb(118, 107, 94);
+                        toolbarColor = Color.FromArgb(118, 107, 94);
                         break;
                 }
             }
@@ -99,24 +99,24 @@ namespace FreeboxTelecommande
                 switch (AppCompatDelegate.DefaultNightMode)
                 {
                     case AppCompatDelegate.ModeNightUnspecified:
-                        ch_tb_color = Color.FromArgb(118, 107, 94);
+                        toolbarColor = Color.FromArgb(118, 107, 94);
                         break;
                     case AppCompatDelegate.ModeNightNo:
-                        ch_tb_color = Color.FromArgb(118, 107, 94);
+                        toolbarColor = Color.FromArgb(118, 107, 94);
                         break;
                     case AppCompatDelegate.ModeNightYes:
-                        ch_tb_color = Color.FromArgb(61, 61, 61);
+                        toolbarColor = Color.FromArgb(61, 61, 61);
                         break;
                 }
             }
 
             // The system-preferred mode opens an in-app custom tab when one is available, with the
             // themed toolbar and white controls.
-            await Browser.OpenAsync(uri_da, new BrowserLaunchOptions
+            await Browser.OpenAsync(uri, new BrowserLaunchOptions
             {
                 LaunchMode = BrowserLaunchMode.SystemPreferred,
                 TitleMode = BrowserTitleMode.Show,
-                PreferredToolbarColor = ch_tb_color,
+                PreferredToolbarColor = toolbarColor,
                 PreferredControlColor = Color.White
             });
         }
