@@ -180,8 +180,6 @@ namespace FreeboxTelecommande
 
                 // We browse for all available service types with the default TimeSpan; resolving all of them takes a long time
                 {
-                    // Browsing every advertised service type and resolving them all uses the
-                    // library's default scan time per step, so this can take a long while.
                     var domains = await ZeroconfResolver.BrowseDomainsAsync();
                     var responses = await ZeroconfResolver.ResolveAsync(domains.Select(g => g.Key));
 
